@@ -88,7 +88,7 @@ namespace Updater.Library
                 Logger.Log("LoadConfiguration exception " + e.Message);
                 return false;
             }
-            return true;
+            return Config != null;
         }
 
         public static string GetVersionFromLatestInstalled()
