@@ -18,12 +18,14 @@ namespace Updater.Tests
         private static readonly string MainFolder = Path.Combine("TestInstall", "MagoWeb");
         private static readonly string Desktop = Path.GetFullPath("Desktop");
         private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+        private readonly StringWriter _output = new StringWriter();
         private HttpListener _listener;
 
         public UpdaterTests()
         {
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Desktop);
             Console.SetIn(new StringReader(""));
+            Console.SetOut(_output);
             if (Directory.Exists("TestInstall"))
             {
                 Directory.Delete("TestInstall", true);
@@ -139,6 +141,18 @@ namespace Updater.Tests
         {
             Installed("1.0");
             Assert.True(await Update());
+
+            Serve("", false);
+            Assert.True(await Update());
+        }
+
+        [Fact]
+        public async Task RecordedVersionStaysInsideItsFolder()
+        {
+            Installed("1.0");
+            File.Copy("MagoWeb.exe", Path.Combine(Directory.CreateDirectory(Path.Combine("TestInstall", "Elsewhere")).FullName, "MagoWeb.exe"));
+            File.WriteAllText(LatestJson, "{ \"currentVersion\": \"1.0/../../Elsewhere\" }");
+            Assert.False(await Update());
         }
 
         [Fact]
@@ -148,6 +162,7 @@ namespace Updater.Tests
             Serve("2.0", false);
 
             Assert.False(await Update());
+            Assert.Contains("Download failed", _output.ToString());
             Assert.Contains("\"1.0\"", File.ReadAllText(LatestJson));
             Assert.True(Directory.Exists(Folder("1.0")));
         }
@@ -164,6 +179,17 @@ namespace Updater.Tests
 
             File.WriteAllText(Path.Combine(folder, ConstStrings.PrerequisitesScriptFile), "exit 1");
             Assert.False(PrerequisiteChecker.Check(folder));
+
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "");
+            try
+            {
+                Assert.False(PrerequisiteChecker.Check(folder));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
     }
 }

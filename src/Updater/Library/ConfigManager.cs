@@ -100,7 +100,7 @@ namespace Updater.Library
             }
 
             var version = GetSingleJsonValue(File.ReadAllText(filename), ConstStrings.CurrentVersion);
-            return version ?? null;
+            return version == Path.GetFileName(version) ? version : null;
         }
 
         private static ConfigModel GetConfigFromJson(string res)

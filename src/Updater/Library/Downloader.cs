@@ -51,7 +51,7 @@ namespace Updater.Library
         private static string GetVersionFromJson(string res)
         {
             var result = Regex.Match(res, jsonFindRegex).Groups[1].Value;
-            return result;
+            return string.IsNullOrEmpty(result) ? null : result;
         }
 
         public static async Task<string> DownloadZip(string version)
@@ -75,7 +75,10 @@ namespace Updater.Library
                     Logger.Log(string.Format("{0}% ({1}/{2})", progressPercentage, totalBytesDownloaded, totalFileSize));
                     Console.SetCursorPosition(cursorLeft, cursorTop);
                 };
-                await httpDownload.StartDownload();
+                if (!await httpDownload.StartDownload())
+                {
+                    return null;
+                }
             }
 
             Logger.Log($"---------  Download completed -----------");
@@ -130,7 +133,7 @@ namespace Updater.Library
             _destinationFilePath = destinationFilePath;
         }
 
-        public async Task StartDownload()
+        public async Task<bool> StartDownload()
         {
             _httpClient = new HttpClient { Timeout = TimeSpan.FromDays(1) };
             _httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue()
@@ -148,7 +151,7 @@ namespace Updater.Library
                     var totalBytes = response.Content.Headers.ContentLength;
 
                     if (!totalBytes.HasValue || totalBytes <= 0)
-                        return;
+                        return false;
 
                     using (var contentStream = await response.Content.ReadAsStreamAsync())
                     {
@@ -159,7 +162,9 @@ namespace Updater.Library
             catch (Exception e)
             {
                 Logger.Log("StartDownload exception: " + e.Message);
+                return false;
             }
+            return true;
         }
 
         private async Task ProcessContentStream(long totalDownloadSize, Stream contentStream)

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 
@@ -19,13 +20,21 @@ namespace Updater.Library
                 return false;
             }
 
-            var proc = Process.Start(new ProcessStartInfo("powershell.exe", " -ExecutionPolicy Bypass -File \"" + prerequisites + "\"")
+            try
             {
-                UseShellExecute = true,
-                Verb = "runas",
-            });
-            proc.WaitForExit();
-            return proc.ExitCode == 0;
+                var proc = Process.Start(new ProcessStartInfo("powershell.exe", " -ExecutionPolicy Bypass -File \"" + prerequisites + "\"")
+                {
+                    UseShellExecute = true,
+                    Verb = "runas",
+                });
+                proc.WaitForExit();
+                return proc.ExitCode == 0;
+            }
+            catch (Exception e)
+            {
+                Logger.Log("Prerequisites check exception " + e.Message);
+                return false;
+            }
         }
 
     }
