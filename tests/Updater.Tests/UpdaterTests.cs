@@ -150,8 +150,7 @@ namespace Updater.Tests
         public async Task RecordedVersionStaysInsideItsFolder()
         {
             Installed("1.0");
-            File.Copy("MagoWeb.exe", Path.Combine(Directory.CreateDirectory(Path.Combine("TestInstall", "Elsewhere")).FullName, "MagoWeb.exe"));
-            File.WriteAllText(LatestJson, "{ \"currentVersion\": \"1.0/../../Elsewhere\" }");
+            Installed("1.0/../../Elsewhere");
             Assert.False(await Update());
         }
 
