@@ -5,9 +5,9 @@ namespace Updater.Library
 {
     internal class AutoUpdaterMain
     {
-        public static async Task<bool> Update(Type type, string resourceNamespace)
+        public static async Task<bool> Update(Type type, string resourceName)
         {
-            if (!await ConfigManager.LoadConfiguration(type.Assembly, resourceNamespace))
+            if (!await ConfigManager.LoadConfiguration(type.Assembly, resourceName))
             {
                 return false;
             }
@@ -27,15 +27,15 @@ namespace Updater.Library
                 return Launcher.ExecuteProcess(destinationFolder);
             }
 
-            var tempZipInfo = await Downloader.DownloadZip(version);
-            if (tempZipInfo == null)
+            var tempZipPath = await Downloader.DownloadZip(version);
+            if (tempZipPath == null)
             {
                 Logger.Log("Download failed, Press any key to close");
                 Console.ReadLine();
                 return false;
             }
 
-            if (!Unpacker.Unzip(tempZipInfo, destinationFolder))
+            if (!Unpacker.Unzip(tempZipPath, destinationFolder))
             {
                 Logger.Log("Unzip failed, Press any key to close");
                 Console.ReadLine();

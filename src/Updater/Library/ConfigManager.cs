@@ -63,7 +63,7 @@ namespace Updater.Library
             return Path.Combine(destinationFolder, ConstStrings.CurrentVersionFileName);
         }
 
-        public static async Task<bool> LoadConfiguration(Assembly assembly, string resourceNamespace)
+        public static async Task<bool> LoadConfiguration(Assembly assembly, string resourceName)
         {
             Logger.Log("////////////////////////////////////////////////////");
             Logger.Log("//               MagoWebInstaller                 //");
@@ -75,7 +75,7 @@ namespace Updater.Library
             {
                 string res;
 
-                using (var stream = assembly.GetManifestResourceStream(resourceNamespace))
+                using (var stream = assembly.GetManifestResourceStream(resourceName))
                 using (var reader = new StreamReader(stream))
                 {
                     res = await reader.ReadToEndAsync();
