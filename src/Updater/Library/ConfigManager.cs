@@ -33,8 +33,7 @@ namespace Updater.Library
                 return null;
             }
 
-            var url = Config.DownloadBaseUrl + Config.Branch + "/releases/" + Config.ProductName + "_v" + version + ".zip";
-            return url;
+            return Config.DownloadBaseUrl + Config.Branch + "/releases/" + Config.ProductName + "_v" + version + ".zip";
         }
 
         public static string GetDestinationMainFolder()
@@ -134,9 +133,7 @@ namespace Updater.Library
 
             string pattern = $"\"{variable}\"\\s*:\\s*\"([^\"]+)\"";
 
-            var result = Regex.Match(json, pattern).Groups[1].Value;
-
-            return result;
+            return Regex.Match(json, pattern).Groups[1].Value;
         }
 
         internal static void SetLatestVersion(string version)

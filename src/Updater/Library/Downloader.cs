@@ -81,7 +81,7 @@ namespace Updater.Library
                 }
             }
 
-            Logger.Log($"---------  Download completed -----------");
+            Logger.Log("---------  Download completed -----------");
 
             return destinationFilePath;
         }
@@ -96,7 +96,7 @@ namespace Updater.Library
                 return true;
             }
 
-            Logger.Log($"Cleaning older versions");
+            Logger.Log("Cleaning older versions");
             foreach (var item in foldersToDelete)
             {
                 DeleteFolder(item);
